@@ -1,0 +1,28 @@
+using System.IO;
+using System.Text;
+using Xunit;
+
+namespace ApoIdentStartSettings.Tests
+{
+	public class ManualTests
+	{
+		static string Head(string resource)
+		{
+			// The names OnManualMenuItemClicked reads
+			using (Stream stream = typeof(I18N.Catalog).Assembly.GetManifestResourceStream(resource))
+			{
+				Assert.NotNull(stream);
+				byte[] head = new byte[4];
+				stream.Read(head, 0, 4);
+				return Encoding.ASCII.GetString(head);
+			}
+		}
+
+		[Fact]
+		public void ProgramHoldsViewerAndGermanManual()
+		{
+			Assert.StartsWith("MZ", Head("ApoIdentStartSettings.pdf.SumatraPDF.exe"));
+			Assert.Equal("%PDF", Head(string.Format("ApoIdentStartSettings.i18n.manual_{0}.pdf", "de")));
+		}
+	}
+}
