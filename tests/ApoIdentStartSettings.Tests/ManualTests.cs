@@ -22,7 +22,7 @@ namespace ApoIdentStartSettings.Tests
 		public void ProgramHoldsViewerAndGermanManual()
 		{
 			Assert.StartsWith("MZ", Head("ApoIdentStartSettings.pdf.SumatraPDF.exe"));
-			Assert.Equal("%PDF", Head(string.Format("ApoIdentStartSettings.i18n.manual_{0}.pdf", "de")));
+			Assert.Equal("%PDF", Head("ApoIdentStartSettings.i18n.manual_de.pdf"));
 		}
 	}
 }
