@@ -132,10 +132,10 @@ namespace ApoIdentStartSettings
         {
 			// The 64-bit registry path is tried first, then the WOW6432Node path used for 32-bit
 			// entries.
-			Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software").OpenSubKey("ObriNex", write);
+			Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\ObriNex", write);
 			if (key == null)
 			{
-				key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software").OpenSubKey("WOW6432Node").OpenSubKey("ObriNex", write);
+				key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\WOW6432Node\\ObriNex", write);
 				if (key == null)
 				{
 					// nothing found
@@ -155,7 +155,7 @@ namespace ApoIdentStartSettings
 				Microsoft.Win32.RegistryKey key = OpenObrinexKey(false);
 				// With no key the tool shows the profile as deactivated.
 				if (key == null) return DEACTIVATED_MODE;
-				return (string)key.GetValue("QuickStepExecutionProfile");
+				using (key) return (string)key.GetValue("QuickStepExecutionProfile");
 			}
 		}
 
@@ -191,11 +191,15 @@ namespace ApoIdentStartSettings
 		{
 			get
 			{
-				Microsoft.Win32.RegistryKey key = OpenObrinexKey(false);
-				if (key == null) return null;
-				key = key.OpenSubKey("CurrentQSVersion");
-				if (key == null) return null;
-				return (string)key.GetValue("VersionKey");
+				using (Microsoft.Win32.RegistryKey obrinex_key = OpenObrinexKey(false))
+				{
+					if (obrinex_key == null) return null;
+					using (Microsoft.Win32.RegistryKey key = obrinex_key.OpenSubKey("CurrentQSVersion"))
+					{
+						if (key == null) return null;
+						return (string)key.GetValue("VersionKey");
+					}
+				}
 			}
 		}
 
@@ -209,8 +213,8 @@ namespace ApoIdentStartSettings
 				// Index 0 is saved as Deactivated rather than as the current-user label, so
 				// "Current user" in the list means autostart is off.
 				string execution_profile = (accounts_combobox.SelectedIndex == 0) ? DEACTIVATED_MODE : (string)accounts_combobox.SelectedValue;
-				Microsoft.Win32.RegistryKey key = OpenObrinexKey(true);
-				key.SetValue("QuickStepExecutionProfile", execution_profile);
+				using (Microsoft.Win32.RegistryKey key = OpenObrinexKey(true))
+					key.SetValue("QuickStepExecutionProfile", execution_profile);
 				Application.Current.MainWindow.Close();
 			}
 			catch (Exception ex)
@@ -270,6 +274,9 @@ namespace ApoIdentStartSettings
 				};
 				var process = new System.Diagnostics.Process();
 				process.StartInfo = parameters;
+				// The temp folder is removed once the viewer has closed.
+				process.EnableRaisingEvents = true;
+				process.Exited += (s, args) => { try { Directory.Delete(temp_dir, true); } catch (Exception) { } };
 				process.Start();
 			}
 			catch (Exception ex)

@@ -77,7 +77,8 @@ namespace I18N
 					string msgstr = string.Empty;
 					string line = null;
 					int line_count = 0;
-					while ((line = reader.ReadLine()) != null) 
+					// At the end of the file an open entry is closed as if a blank line followed it.
+					while ((line = reader.ReadLine() ?? (inmsgstr ? string.Empty : null)) != null) 
 					{
 						// The first two lines of the file are skipped unread, whatever they hold.
 						if (line_count < 2) { line_count++; continue; } // ignore header
