@@ -191,14 +191,13 @@ namespace ApoIdentStartSettings
 		{
 			get
 			{
-				using (Microsoft.Win32.RegistryKey obrinex_key = OpenObrinexKey(false))
+				Microsoft.Win32.RegistryKey key = OpenObrinexKey(false);
+				if (key == null) return null;
+				using (key)
+				using (Microsoft.Win32.RegistryKey version_key = key.OpenSubKey("CurrentQSVersion"))
 				{
-					if (obrinex_key == null) return null;
-					using (Microsoft.Win32.RegistryKey key = obrinex_key.OpenSubKey("CurrentQSVersion"))
-					{
-						if (key == null) return null;
-						return (string)key.GetValue("VersionKey");
-					}
+					if (version_key == null) return null;
+					return (string)version_key.GetValue("VersionKey");
 				}
 			}
 		}
