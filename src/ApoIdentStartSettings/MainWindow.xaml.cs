@@ -247,7 +247,7 @@ namespace ApoIdentStartSettings
 					{
 						int read = 0;
 						byte[] buffer = new byte[4096];
-						while ((read = stream.Read(buffer, 0, 4096)) != 0)
+						while ((read = stream.Read(buffer, 0, buffer.Length)) != 0)
 							outputStream.Write(buffer, 0, read);
 					}
 				}
@@ -260,7 +260,7 @@ namespace ApoIdentStartSettings
 					{
 						int read = 0;
 						byte[] buffer = new byte[4096];
-						while ((read = stream.Read(buffer, 0, 4096)) != 0)
+						while ((read = stream.Read(buffer, 0, buffer.Length)) != 0)
 							outputStream.Write(buffer, 0, read);
 					}
 				}
