@@ -36,9 +36,7 @@ namespace ApoIdentStartSettings
 				LicenseMenuItem.Header = I18N.Catalog.GetString("License");
 				HelpMenu.Header = I18N.Catalog.GetString("_Help");
 				ManualMenuItem.Header = I18N.Catalog.GetString("Manual");
-				List<string> tmp = new List<string>();
-				tmp.Add(I18N.Catalog.GetString("Loading ..."));
-				accounts_combobox.ItemsSource = tmp;
+				accounts_combobox.ItemsSource = new List<string> { I18N.Catalog.GetString("Loading ...") };
 				accounts_combobox.SelectedIndex = 0;
 				// The window stays disabled until the background thread has filled the account
 				// list.
@@ -235,7 +233,7 @@ namespace ApoIdentStartSettings
 			try
 			{
 				// Bin SumatraPDF.exe (pdf viewer) tempor. raus
-				string resource = string.Format("ApoIdentStartSettings.pdf.SumatraPDF.exe");
+				string resource = "ApoIdentStartSettings.pdf.SumatraPDF.exe";
 				// A fresh random folder lets FileMode.CreateNew succeed on each click instead of
 				// failing on leftover files.
 				string temp_dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName());
