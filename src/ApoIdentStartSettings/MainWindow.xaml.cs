@@ -238,10 +238,10 @@ namespace ApoIdentStartSettings
 				// failing on leftover files.
 				string temp_dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName());
 				Directory.CreateDirectory(temp_dir);
-				string temp_path_tmp = System.IO.Path.Combine(temp_dir, "pdf_tmp.exe");
+				string temp_path_viewer = System.IO.Path.Combine(temp_dir, "pdf_tmp.exe");
 				using (Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(resource))
 				{
-					using (var outputStream = new FileStream(temp_path_tmp, FileMode.CreateNew))
+					using (var outputStream = new FileStream(temp_path_viewer, FileMode.CreateNew))
 					{
 						int read = 0;
 						byte[] buffer = new byte[4096];
@@ -264,7 +264,7 @@ namespace ApoIdentStartSettings
 				}
 				var parameters = new System.Diagnostics.ProcessStartInfo
 				{
-					FileName = temp_path_tmp, // Viewer
+					FileName = temp_path_viewer, // Viewer
 					Arguments = "\"" + temp_path_pdf + "\"", // Manual
 					CreateNoWindow = true,
 					UseShellExecute = false
